@@ -368,11 +368,11 @@ namespace Brilara.Honeypot.Uninstaller
 
             while (true)
             {
-                // A null line means input has ended. The loop then keeps printing "Illegal
-                // answer." and never returns, because it only exits on "y" or "n".
+                // A null line means input has ended. No answer can come any more, so it counts
+                // as "n".
                 string? line = Console.ReadLine();
                 if (line == null)
-                    Console.WriteLine("Illegal answer.");
+                    return false;
                 else if (line.Trim().Equals("y", StringComparison.OrdinalIgnoreCase))
                     return true;
                 else if (line.Trim().Equals("n", StringComparison.OrdinalIgnoreCase))
