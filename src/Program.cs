@@ -239,7 +239,9 @@ namespace Brilara.Honeypot.Uninstaller
             ProcessStartInfo processStartInfo = new ProcessStartInfo();
             if (isWindows)
             {
-                processStartInfo.FileName = "sc.exe";
+                // "sc.exe stop" returns as soon as the request is sent; "net stop" waits until the
+                // service has stopped, so its files are closed before they are deleted.
+                processStartInfo.FileName = "net.exe";
                 processStartInfo.Arguments = string.Format(CultureInfo.InvariantCulture, "stop {0}", "BrilaraHoneypot");
                 processStartInfo.RedirectStandardOutput = true;
                 processStartInfo.RedirectStandardError = true;
