@@ -13,13 +13,13 @@ namespace Brilara.Honeypot.Uninstaller
     /// <summary>Host application.</summary>
     internal class Program
     {
-        static readonly bool isWindows = ElementalTool.RunningOS == OsTypes.Windows ? true : false;
+        static readonly bool isWindows = ElementalTool.RunningOS == OsTypes.Windows;
 
-        static readonly string shortAssemblyName = ElementalTool.RunningOS == OsTypes.Windows ? Path.ChangeExtension("uninstall", ".exe") : "uninstall";
+        static readonly string shortAssemblyName = ElementalTool.RunningOS == OsTypes.Windows ? "uninstall.exe" : "uninstall";
 
-        static readonly string assemblyNameDll = Path.Combine(ElementalTool.FolderApplication, Path.ChangeExtension("uninstall", ".dll"));
+        static readonly string assemblyNameDll = Path.Combine(ElementalTool.FolderApplication, "uninstall.dll");
 
-        static readonly string assemblyNameCommon = Path.Combine(ElementalTool.FolderApplication, Path.ChangeExtension("brilara-honeypot-common.dll", ".dll"));
+        static readonly string assemblyNameCommon = Path.Combine(ElementalTool.FolderApplication, "brilara-honeypot-common.dll");
 
         static readonly string assemblyName = Path.Combine(ElementalTool.FolderApplication, shortAssemblyName);
 
